@@ -68,6 +68,8 @@ namespace ZenmeNex
         [DataMember(Name = "use")] public string Use;
     }
 
+    public enum Level { Ok, Warn, Bad, Info }
+
     public sealed class Check
     {
         public string Title;
