@@ -95,10 +95,7 @@ namespace ZenmeNex.Start
                         default:
                             string file = Prep.Locate(s);
                             if (file == null)
-                            {
-                                PrepStep cur = s;
-                                file = Prep.Download(s, pc => Status("Скачиваю: " + cur.Title + " — " + pc + "%", pc));
-                            }
+                                file = Prep.Download(s, pc => Status("Скачиваю: " + s.Title + " — " + pc + "%", pc));
                             Status("Устанавливаю: " + s.Title, 100);
                             code = Prep.Install(s, file);
                             break;

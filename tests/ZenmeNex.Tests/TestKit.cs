@@ -83,9 +83,9 @@ namespace ZenmeNex.Tests
 
         public string Url(string path) { return "http://127.0.0.1:" + ((IPEndPoint)_l.LocalEndpoint).Port + path; }
 
-        public static byte[] Ok(byte[] body, long length = -1)
+        public static byte[] Ok(byte[] body)
         {
-            byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + (length < 0 ? body.Length : length) + "\r\n\r\n");
+            byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + body.Length + "\r\n\r\n");
             var all = new byte[head.Length + body.Length];
             head.CopyTo(all, 0); body.CopyTo(all, head.Length);
             return all;
