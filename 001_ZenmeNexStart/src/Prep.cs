@@ -58,6 +58,15 @@ namespace ZenmeNex.Start
             }
         }
 
+        /// <summary>
+        /// HKLM in its 64-bit view on 64-bit Windows, so that a 32-bit process reaches the keys that
+        /// 64-bit programs read, not their Wow6432Node copies.
+        /// </summary>
+        private static RegistryKey Hklm
+        {
+            get { return RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Is64 ? RegistryView.Registry64 : RegistryView.Default); }
+        }
+
         public static string BaseDir = AppDomain.CurrentDomain.BaseDirectory;
         /// <summary>
         /// Machine-wide folder, so the log, markers and download cache are shared by all users.
@@ -243,11 +252,11 @@ namespace ZenmeNex.Start
                 if (k == null || Convert.ToInt32(k.GetValue("Enabled", 0)) != 1) return false;
             }
             // Bit 0x800 is the TLS 1.2 flag.
-            using (RegistryKey k = Registry.LocalMachine.OpenSubKey(WinHttp))
+            using (RegistryKey k = Hklm.OpenSubKey(WinHttp))
                 if (k == null ||
                     (Convert.ToInt32(k.GetValue("DefaultSecureProtocols", 0)) & 0x800) == 0) return false;
             // Only the native v4 key is checked, although ConfigureTls writes all NetKeys.
-            using (RegistryKey k = Registry.LocalMachine.OpenSubKey(NetKeys[2]))
+            using (RegistryKey k = Hklm.OpenSubKey(NetKeys[2]))
                 if (k == null || Convert.ToInt32(k.GetValue("SchUseStrongCrypto", 0)) != 1) return false;
             return true;
         }
@@ -268,14 +277,14 @@ namespace ZenmeNex.Start
                         k.SetValue("DisabledByDefault", 0, RegistryValueKind.DWord);
                     }
             // WinHTTP (сюда ходит Windows Update): TLS 1.1–1.2 = 0x800+0x200
-            using (RegistryKey k = Registry.LocalMachine.CreateSubKey(WinHttp))
+            using (RegistryKey k = Hklm.CreateSubKey(WinHttp))
                 k.SetValue("DefaultSecureProtocols", 0x0A00, RegistryValueKind.DWord);
             // The Wow6432Node copy is read by 32-bit processes on 64-bit Windows.
             if (Is64)
-                using (RegistryKey k = Registry.LocalMachine.CreateSubKey(WinHttp32))
+                using (RegistryKey k = Hklm.CreateSubKey(WinHttp32))
                     k.SetValue("DefaultSecureProtocols", 0x0A00, RegistryValueKind.DWord);
             // 0x0A80 = 0x800 + 0x200 + 0x80: the WinHTTP flags plus TLS 1.0 for Internet Settings.
-            using (RegistryKey k = Registry.LocalMachine.CreateSubKey(
+            using (RegistryKey k = Hklm.CreateSubKey(
                 @"SOFTWARE\Microsoft\Windows\CurrentVersion\Internet Settings"))
                 k.SetValue("SecureProtocols", 0x0A80, RegistryValueKind.DWord);
             // HKCU applies only to the user running the launcher.
@@ -287,7 +296,7 @@ namespace ZenmeNex.Start
             {
                 // Wow6432Node keys exist only on 64-bit Windows.
                 if (!Is64 && nk.Contains("Wow6432Node")) continue;
-                using (RegistryKey k = Registry.LocalMachine.CreateSubKey(nk))
+                using (RegistryKey k = Hklm.CreateSubKey(nk))
                 {
                     k.SetValue("SchUseStrongCrypto", 1, RegistryValueKind.DWord);
                     // Lets .NET take the protocol versions from the OS defaults instead of its own
@@ -468,10 +477,13 @@ namespace ZenmeNex.Start
             }
             Log("ставлю " + s.Id + ": " + exe + " " + args);
             var pi = new ProcessStartInfo(exe, args) { UseShellExecute = false, CreateNoWindow = true };
-            Process p = Process.Start(pi);
-            // Waits without a time limit.
-            p.WaitForExit();
-            int code = p.ExitCode;
+            int code;
+            using (Process p = Process.Start(pi))
+            {
+                // Waits without a time limit.
+                p.WaitForExit();
+                code = p.ExitCode;
+            }
             Log(s.Id + " → код " + code);
             if (code == 0) return 0;
             if (code == 3010 || code == 1641) return 1;
@@ -513,7 +525,7 @@ namespace ZenmeNex.Start
         public static void DisableEosNag()
         {
             // Each hive is tried separately, so a failure in one does not skip the other.
-            foreach (RegistryKey root in new[] { Registry.CurrentUser, Registry.LocalMachine })
+            foreach (RegistryKey root in new[] { Registry.CurrentUser, Hklm })
             {
                 try
                 {
@@ -533,7 +545,7 @@ namespace ZenmeNex.Start
                         "/Change /TN \"" + task + "\" /DISABLE")
                     { UseShellExecute = false, CreateNoWindow = true };
                     // Waits at most 15 seconds per task.
-                    Process.Start(pi).WaitForExit(15000);
+                    using (Process p = Process.Start(pi)) p.WaitForExit(15000);
                 }
                 catch (Exception ex) { Log("EOSNotify task: " + ex.Message); }
             }

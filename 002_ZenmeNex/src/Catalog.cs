@@ -306,17 +306,19 @@ namespace ZenmeNex
         static void Run(string exe, string args, params int[] alsoOk)
         {
             Checks.Log("запуск " + exe + " " + args);
-            var p = Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = false, CreateNoWindow = true });
-            // 30 * 60 * 1000 = 1,800,000 ms; on timeout the installer is left running.
-            if (!p.WaitForExit(30 * 60 * 1000))
-                throw new TimeoutException("Установщик не закончил за 30 минут — возможно, он ждёт ответа в своём окне"); // ждать до бесконечности нельзя
-            Checks.Log("код " + p.ExitCode);
-            // 3010/1641 — установщик просит перезагрузку; только отмечаем это.
-            if (p.ExitCode == 3010 || p.ExitCode == 1641) _rebootFor = true;
-            // Accepted: 0, 3010 and 1641 (reboot requested), 1638 (another version already
-            // installed), plus any code in alsoOk.
-            if (p.ExitCode != 0 && p.ExitCode != 3010 && p.ExitCode != 1641 && p.ExitCode != 1638 && !Array.Exists(alsoOk, c => c == p.ExitCode))
-                throw new InvalidOperationException("Установщик вернул код " + p.ExitCode);
+            using (var p = Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = false, CreateNoWindow = true }))
+            {
+                // 30 * 60 * 1000 = 1,800,000 ms; on timeout the installer is left running.
+                if (!p.WaitForExit(30 * 60 * 1000))
+                    throw new TimeoutException("Установщик не закончил за 30 минут — возможно, он ждёт ответа в своём окне"); // ждать до бесконечности нельзя
+                Checks.Log("код " + p.ExitCode);
+                // 3010/1641 — установщик просит перезагрузку; только отмечаем это.
+                if (p.ExitCode == 3010 || p.ExitCode == 1641) _rebootFor = true;
+                // Accepted: 0, 3010 and 1641 (reboot requested), 1638 (another version already
+                // installed), plus any code in alsoOk.
+                if (p.ExitCode != 0 && p.ExitCode != 3010 && p.ExitCode != 1641 && p.ExitCode != 1638 && !Array.Exists(alsoOk, c => c == p.ExitCode))
+                    throw new InvalidOperationException("Установщик вернул код " + p.ExitCode);
+            }
         }
 
         // Просьба о перезагрузке от установщиков текущего потока.

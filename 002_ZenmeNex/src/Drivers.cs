@@ -236,12 +236,14 @@ namespace ZenmeNex
             foreach (string inf in Directory.GetFiles(dir, "*.inf", SearchOption.AllDirectories))
             {
                 progress?.Invoke("Ставлю " + Path.GetFileName(inf));
-                var p = Process.Start(new ProcessStartInfo(pnp, "-i -a \"" + inf + "\"") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true });
-                // Output is read to the end before WaitForExit, so a full pipe cannot block the
-                // child.
-                string outp = p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
-                if (p.ExitCode == 0) ok++; else { fail++; Checks.Log("pnputil " + inf + " → " + p.ExitCode + " " + outp.Trim()); }
+                using (var p = Process.Start(new ProcessStartInfo(pnp, "-i -a \"" + inf + "\"") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true }))
+                {
+                    // Output is read to the end before WaitForExit, so a full pipe cannot block the
+                    // child.
+                    string outp = p.StandardOutput.ReadToEnd();
+                    p.WaitForExit();
+                    if (p.ExitCode == 0) ok++; else { fail++; Checks.Log("pnputil " + inf + " → " + p.ExitCode + " " + outp.Trim()); }
+                }
             }
             Checks.Log("драйверы из " + dir + ": ок " + ok + ", ошибок " + fail);
             return (ok, fail);
@@ -265,21 +267,23 @@ namespace ZenmeNex
             Checks.Log("dism " + args);
             // /English in every call keeps DISM's labels in English, so the regexes and LastLine
             // see predictable text. Output is decoded with code page 866.
-            var p = Process.Start(new ProcessStartInfo(Dism, args) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true,
-                StandardOutputEncoding = System.Text.Encoding.GetEncoding(866) });
-            var all = new System.Text.StringBuilder();
-            string s;
-            while ((s = p.StandardOutput.ReadLine()) != null)
+            using (var p = Process.Start(new ProcessStartInfo(Dism, args) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true,
+                StandardOutputEncoding = System.Text.Encoding.GetEncoding(866) }))
             {
-                all.AppendLine(s);
-                if (s.Trim().Length > 0 && line != null) line(s.Trim());
+                var all = new System.Text.StringBuilder();
+                string s;
+                while ((s = p.StandardOutput.ReadLine()) != null)
+                {
+                    all.AppendLine(s);
+                    if (s.Trim().Length > 0 && line != null) line(s.Trim());
+                }
+                // Error output is appended after the standard output, so LastLine may return an error
+                // line.
+                all.Append(p.StandardError.ReadToEnd());
+                p.WaitForExit();
+                Checks.Log("dism → " + p.ExitCode);
+                return (p.ExitCode, all.ToString());
             }
-            // Error output is appended after the standard output, so LastLine may return an error
-            // line.
-            all.Append(p.StandardError.ReadToEnd());
-            p.WaitForExit();
-            Checks.Log("dism → " + p.ExitCode);
-            return (p.ExitCode, all.ToString());
         }
 
         public static List<WimIndex> Indexes(string wim)
@@ -327,7 +331,7 @@ namespace ZenmeNex
                 string d = Path.Combine(work, Path.GetFileNameWithoutExtension(msu));
                 Directory.CreateDirectory(d);
                 // Each .msu is expanded into its own folder, named after the file, under work.
-                Process.Start(new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "expand.exe"), "-F:* \"" + msu + "\" \"" + d + "\"") { UseShellExecute = false, CreateNoWindow = true }).WaitForExit();
+                using (Process x = Process.Start(new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "expand.exe"), "-F:* \"" + msu + "\" \"" + d + "\"") { UseShellExecute = false, CreateNoWindow = true })) x.WaitForExit();
                 // WSUSSCAN.cab is scan metadata rather than an update package, so it is not added.
                 cabs.AddRange(Directory.GetFiles(d, "*.cab").Where(c => !Path.GetFileName(c).Equals("WSUSSCAN.cab", StringComparison.OrdinalIgnoreCase)));
             }
@@ -404,18 +408,18 @@ namespace ZenmeNex
             string work = Path.Combine(Path.GetPathRoot(Environment.SystemDirectory), "valsavio-wim-" + DateTime.Now.ToString("HHmmss"));
             string mnt = Path.Combine(work, "mount");
             Directory.CreateDirectory(mnt);
-            var cabs = Cabs(hotfixDir, Path.Combine(work, "cab"));
             var report = new List<string>();
-            var targets = new List<(string wim, int index, bool full)>();
-            string boot = Path.Combine(src, "boot.wim");
-            // The boolean marks a full target. Only full targets receive updates.
-            foreach (var t in Indexes(boot)) targets.Add((boot, t.Index, false));
-            string install = Path.Combine(src, "install.wim");
-            foreach (var ix in Indexes(install))
-                if (installIndexes == null || installIndexes.Count == 0 || installIndexes.Contains(ix.Index))
-                    targets.Add((install, ix.Index, true));
             try
             {
+                var cabs = Cabs(hotfixDir, Path.Combine(work, "cab"));
+                var targets = new List<(string wim, int index, bool full)>();
+                string boot = Path.Combine(src, "boot.wim");
+                // The boolean marks a full target. Only full targets receive updates.
+                foreach (var t in Indexes(boot)) targets.Add((boot, t.Index, false));
+                string install = Path.Combine(src, "install.wim");
+                foreach (var ix in Indexes(install))
+                    if (installIndexes == null || installIndexes.Count == 0 || installIndexes.Contains(ix.Index))
+                        targets.Add((install, ix.Index, true));
                 int step = 0;
                 // Images are mounted one at a time to the same folder. The inner finally always
                 // unmounts before the next mount, so the folder is empty again.

@@ -147,8 +147,9 @@ namespace ZenmeNex
             {
                 Busy(save, "Собираю отчёт…");
                 string path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Отчёт AlneNex 7 Edition.txt");
-                await Bg(() => Task.Run(() => Report.Save(path, true)));   // вне потока окна
-                save.IsEnabled = true; save.Content = "Отчёт на рабочем столе ✓";
+                bool saved = false;
+                await Bg(() => Task.Run(() => { Report.Save(path, true); saved = true; }));   // вне потока окна
+                save.IsEnabled = true; save.Content = saved ? "Отчёт на рабочем столе ✓" : "Сохранить отчёт";
             };
             var bar = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 16) };
             bar.Children.Add(fixAll);
@@ -778,6 +779,7 @@ namespace ZenmeNex
                 string d = PickFolder("Папка с распакованным образом Windows 7 (в ней есть sources)", null);
                 if (d == null) return;
                 editions.Children.Clear();
+                root = null;
                 picked.Text = "Читаю образ…";
                 await Bg(async () =>
                 {
