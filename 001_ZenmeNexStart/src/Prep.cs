@@ -62,10 +62,8 @@ namespace ZenmeNex.Start
         /// HKLM in its 64-bit view on 64-bit Windows, so that a 32-bit process reaches the keys that
         /// 64-bit programs read, not their Wow6432Node copies.
         /// </summary>
-        private static RegistryKey Hklm
-        {
-            get { return RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Is64 ? RegistryView.Registry64 : RegistryView.Default); }
-        }
+        private static readonly RegistryKey Hklm =
+            RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Is64 ? RegistryView.Registry64 : RegistryView.Default);
 
         public static string BaseDir = AppDomain.CurrentDomain.BaseDirectory;
         /// <summary>

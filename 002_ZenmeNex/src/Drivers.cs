@@ -331,7 +331,7 @@ namespace ZenmeNex
                 string d = Path.Combine(work, Path.GetFileNameWithoutExtension(msu));
                 Directory.CreateDirectory(d);
                 // Each .msu is expanded into its own folder, named after the file, under work.
-                using (Process x = Process.Start(new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "expand.exe"), "-F:* \"" + msu + "\" \"" + d + "\"") { UseShellExecute = false, CreateNoWindow = true })) x.WaitForExit();
+                using (var p = Process.Start(new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "expand.exe"), "-F:* \"" + msu + "\" \"" + d + "\"") { UseShellExecute = false, CreateNoWindow = true })) p.WaitForExit();
                 // WSUSSCAN.cab is scan metadata rather than an update package, so it is not added.
                 cabs.AddRange(Directory.GetFiles(d, "*.cab").Where(c => !Path.GetFileName(c).Equals("WSUSSCAN.cab", StringComparison.OrdinalIgnoreCase)));
             }
