@@ -406,7 +406,7 @@ namespace ZenmeNex
                 req.Method = "HEAD"; req.Timeout = 15000; req.AllowAutoRedirect = false;
                 req.UserAgent = "Mozilla/5.0 (Windows NT 6.1; Win64; x64) ZenmeNex/1.0";
                 try { using (req.GetResponse()) { } }
-                catch (WebException wex) when (wex.Response != null) { }
+                catch (WebException wex) when (wex.Response != null) { using (wex.Response) { } }
                 res.Add(new Check { Title = "Windows 7 (системное соединение)", Detail = "Открывается — значит, и Internet Explorer, и старые программы до сайта достучатся", Level = Level.Ok });
             }
             catch (Exception ex)
