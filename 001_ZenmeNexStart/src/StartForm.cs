@@ -128,8 +128,7 @@ namespace ZenmeNex.Start
             }
             Prep.DisableEosNag();
             Status("Готово.", 100);
-            if (_steps.TrueForAll(s => s.Done))
-                Ui(() => { Program.Launch(); Close(); });
+            Ui(() => { Program.Launch(); Close(); });
         }
     }
 }
