@@ -13,7 +13,7 @@ namespace ZenmeNex.Start
         private static void Main(string[] args)
         {
             // "/prep" forces the preparation window even when everything is done.
-            bool resume = args.Any(a => a.Equals("/prep", StringComparison.OrdinalIgnoreCase));
+            bool forcePrep = args.Any(a => a.Equals("/prep", StringComparison.OrdinalIgnoreCase));
             bool afterReboot = args.Any(a => a.Equals("/resume", StringComparison.OrdinalIgnoreCase));
             Prep.Log("запуск " + String.Join(" ", args) + " | Windows " + Environment.OSVersion.Version +
                      " " + Prep.Arch);
@@ -25,7 +25,7 @@ namespace ZenmeNex.Start
             bool allDone = Array.TrueForAll(steps.ToArray(), delegate(PrepStep s) { return s.Done; });
 
             // обычный путь: подготовка уже сделана — просто открываем программу
-            if (!resume && !afterReboot && allDone && Prep.DotNet48() && File.Exists(Prep.AppExe))
+            if (!forcePrep && !afterReboot && allDone && Prep.DotNet48() && File.Exists(Prep.AppExe))
             {
                 // Reached only without flags, with all steps done, .NET 4.8 present and the app on
                 // disk; DotNet48 is checked separately in case prep.txt has no dotnet step.
