@@ -130,12 +130,12 @@ namespace ZenmeNex
 
                 Stream net = tcp.GetStream();
                 TlsClientProtocol tls = null;
-                V4Client client = null;
+                ModernTlsClient client = null;
 
                 if (uri.Scheme == "https")
                 {
                     tls = new TlsClientProtocol(net);
-                    client = new V4Client(uri.DnsSafeHost);
+                    client = new ModernTlsClient(uri.DnsSafeHost);
                     tls.Connect(client);
                     net = tls.Stream;
                 }
@@ -344,11 +344,11 @@ namespace ZenmeNex
         }
 
         // -------- TLS-клиент, начиная с 1.2 --------
-        sealed class V4Client : DefaultTlsClient
+        sealed class ModernTlsClient : DefaultTlsClient
         {
             readonly string _host;
             public string Info = "";
-            public V4Client(string host) : base(new BcTlsCrypto(new SecureRandom())) { _host = host; }
+            public ModernTlsClient(string host) : base(new BcTlsCrypto(new SecureRandom())) { _host = host; }
             /// <summary>
             /// Only TLS 1.2 and 1.3 are offered.
             /// </summary>
@@ -372,8 +372,8 @@ namespace ZenmeNex
 
             sealed class Auth : TlsAuthentication
             {
-                readonly V4Client _c;
-                public Auth(V4Client c) { _c = c; }
+                readonly ModernTlsClient _c;
+                public Auth(ModernTlsClient c) { _c = c; }
                 public TlsCredentials GetClientCredentials(Org.BouncyCastle.Tls.CertificateRequest certificateRequest) { return null; } // клиентского не требуем
                 public void NotifyServerCertificate(TlsServerCertificate serverCertificate)
                 {
