@@ -180,7 +180,7 @@ namespace ZenmeNex
             Pkg pkg = a.Pick ?? throw new InvalidOperationException("Для этой разрядности Windows сборки нет");
             // The flag is per thread, so it is cleared here; only installers run for this item on
             // this thread can set it.
-            _rebootFor = false;
+            _rebootRequested = false;
             // Only reg: rules skip a reinstall; other rules never stop Install.
             if (!string.IsNullOrEmpty(a.DetectKey) && a.DetectKey.StartsWith("reg:")
                 && RegKeyExists(a.DetectKey.Substring(4)))
@@ -194,7 +194,7 @@ namespace ZenmeNex
                 InstallPkg(a, a.X86, progress, ct, false);
             InstallPkg(a, pkg, progress, ct, true);
             // Установщик попросил перезагрузку — запоминаем.
-            if (_rebootFor) lock (_pendingReboot) _pendingReboot.Add(a.Id);
+            if (_rebootRequested) lock (_pendingReboot) _pendingReboot.Add(a.Id);
         }
 
         static void InstallPkg(AppItem a, Pkg pkg, Action<string, double> progress,
@@ -313,7 +313,7 @@ namespace ZenmeNex
                     throw new TimeoutException("Установщик не закончил за 30 минут — возможно, он ждёт ответа в своём окне"); // ждать до бесконечности нельзя
                 Checks.Log("код " + p.ExitCode);
                 // 3010/1641 — установщик просит перезагрузку; только отмечаем это.
-                if (p.ExitCode == 3010 || p.ExitCode == 1641) _rebootFor = true;
+                if (p.ExitCode == 3010 || p.ExitCode == 1641) _rebootRequested = true;
                 // Accepted: 0, 3010 and 1641 (reboot requested), 1638 (another version already
                 // installed), plus any code in alsoOk.
                 if (p.ExitCode != 0 && p.ExitCode != 3010 && p.ExitCode != 1641 && p.ExitCode != 1638 && !Array.Exists(alsoOk, c => c == p.ExitCode))
@@ -323,7 +323,7 @@ namespace ZenmeNex
 
         // Просьба о перезагрузке от установщиков текущего потока.
         [ThreadStatic]
-        static bool _rebootFor;
+        static bool _rebootRequested;
 
         /// <summary>
         /// Formats: reg|HKxx\Key|name|dword or other|value[|32], file|path|text, svc|name|start,
