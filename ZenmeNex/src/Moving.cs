@@ -42,7 +42,7 @@ public static class Moving
     public sealed class Fact { public string Name, Value; public Level Level; }
     public sealed class Verdict { public string Target, Text; public Level Level; }
 
-    public static (List<Fact> facts, List<Verdict> list) Analyze()
+    public static (List<Fact> facts, List<Verdict> verdicts) Analyze()
     {
         var f = new List<Fact>();
 

@@ -35,7 +35,7 @@ namespace ZenmeNex
                 return cs.Count + ", из них плохо: " + cs.Count(c => c.Level == Level.Bad);
             });
             part("устройства", () => "без драйвера: " + Drivers.Problems().Count);
-            part("железо", () => string.Join(", ", Moving.Analyze().list.Select(v => v.Target + " — " + v.Level).ToArray()));
+            part("железо", () => string.Join(", ", Moving.Analyze().verdicts.Select(v => v.Target + " — " + v.Level).ToArray()));
             part("разбор ошибок", () =>
             {
                 var ds = Repair.Diagnose("Запуск программы невозможен, так как на компьютере отсутствует MSVCP140.dll");
