@@ -812,6 +812,6 @@ namespace ZenmeNex
             Page.Children.Add(Card(img));
         }
 
-        static string ArchOf(int i) { return i == 2 ? "x86" : (i == 1 ? "x64" : (string)null); }
+        static string ArchOf(int i) { return i == 2 ? "x86" : (i == 1 ? "x64" : null); }
     }
 }
